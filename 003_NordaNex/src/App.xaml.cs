@@ -9,6 +9,7 @@ using NordaNex.Services;
 using NordaNex.Views;
 
 using Lornetia.Shared.Models;
+using Shared = Lornetia.Shared;
 
 namespace NordaNex
 {
@@ -103,7 +104,7 @@ namespace NordaNex
                                     System.Security.AccessControl.AccessControlType.Allow));
                                 // Retries with an explicit full-control rule for the current
                                 // account.
-                                _singleInstanceMutex=new Mutex(true,mutexName,out createdNew,sec);
+                                _singleInstanceMutex=MutexAcl.Create(true,mutexName,out createdNew,sec);
                                 if(createdNew)return false;
                             }
                             catch{}

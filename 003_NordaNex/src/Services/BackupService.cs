@@ -238,7 +238,7 @@ namespace NordaNex.Services
             catch { }
         }
 
-        public (int Count, long TotalSize, string Dir) GetBackupInfo()
+        public (int Count, long TotalSize, string Directory) GetBackupInfo()
         {
             try
             {

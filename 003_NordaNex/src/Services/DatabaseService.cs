@@ -617,7 +617,9 @@ namespace NordaNex.Services
                         Quantity INTEGER NOT NULL DEFAULT 1,
                         Amount REAL NOT NULL,
                         IsGift INTEGER NOT NULL DEFAULT 0,
-                        CreatedAt TEXT NOT NULL
+                        IsReturned INTEGER NOT NULL DEFAULT 0,
+                        CreatedAt TEXT NOT NULL,
+                        UpdatedAt TEXT
                     )");
 
                 /* 入库单表 */
@@ -999,6 +1001,7 @@ namespace NordaNex.Services
                     try
                     {
                         conn.Execute("DELETE FROM OrderItems", transaction: tx);
+                        conn.Execute("DELETE FROM OrderDeposits", transaction: tx);
                         conn.Execute("DELETE FROM Orders", transaction: tx);
                         conn.Execute("DELETE FROM RetailOrderItems", transaction: tx);
                         conn.Execute("DELETE FROM RetailOrders", transaction: tx);

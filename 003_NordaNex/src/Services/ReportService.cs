@@ -521,9 +521,9 @@ namespace NordaNex.Services
                 : "'BJTH' || o.Id";
 
             // 1. 入库类别 - 采购入库
-            if (orderType == "all" || orderType == "in" || orderType == "return")
+            if (orderType == "all" || orderType == "in" || orderType == "return" || orderType == "exchange")
             {
-                try
+                if (orderType == "all" || orderType == "in") try
                 {
                     // Unlike the summary report, stock-in rows are not filtered on document
                     // status; Status is returned with each row instead.
@@ -567,6 +567,7 @@ namespace NordaNex.Services
                                       AND oi.UpdatedAt >= @Start AND oi.UpdatedAt <= @End";
                         if (productId.HasValue) roomReturnSql += " AND oi.ProductId = @ProductId";
                         var sources = conn.Query<StockDetailReport>(roomReturnSql, parameters).ToList();
+                        if (orderType == "exchange") sources.RemoveAll(s => s.SourceType != "换货退回");
                         result.AddRange(sources);
                     }
                     catch (Exception ex)

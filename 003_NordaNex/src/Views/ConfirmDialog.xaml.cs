@@ -60,10 +60,10 @@ namespace NordaNex.Views
         /// </summary>
         public static bool Show(string message, string title = "确认操作", string confirmText = "确认", string cancelText = "取消")
         {
-            var dialog = new ConfirmDialog(title, message, confirmText, cancelText)
-            {
-                Owner = Application.Current.MainWindow
-            };
+            var dialog = new ConfirmDialog(title, message, confirmText, cancelText);
+            // On first start the dialog is the first window, and so the main window itself.
+            var owner = Application.Current.MainWindow;
+            if (owner != null && owner != dialog && owner.IsVisible) dialog.Owner = owner;
             dialog.ShowDialog();
             // Closing with the title-bar button leaves IsConfirmed at its initial false, so that
             // counts as a cancel.

@@ -407,7 +407,7 @@ namespace NordaNex.Views
                     // The entered password is always checked against the account named "admin",
                     // whoever is logged in.
                     var adminUser = App.UserService?.GetUserByUsername("admin");
-                    if (adminUser != null && Lornetia.Shared.Helpers.SecurityHelper.VerifyPassword(enteredPwd, adminUser.PasswordHash, "YOUR_PASSWORD_SALT"))
+                    if (adminUser != null && Lornetia.Shared.Helpers.SecurityHelper.VerifyPassword(enteredPwd, adminUser.PasswordHash, "lornetia2025"))
                     {
                         _revenueVisible = true;
                         UpdateRevenueDisplay();
@@ -934,20 +934,20 @@ namespace NordaNex.Views
                                 ? completedOrder.InitialDeposit
                                 : depositTotal;
                             var receiptData = printer.BuildCheckoutReceipt(
-                                storeName: Lornetia.Shared.Services.BrandService.Config.BrandName,
+                                shopName: Lornetia.Shared.Services.BrandService.Config.BrandName,
                                 roomNumber: completedOrder.TableNumber ?? "",
                                 startTime: completedOrder.StartTime.ToString("yyyy/MM/dd HH:mm"),
                                 endTime: completedOrder.EndTime?.ToString("yyyy/MM/dd HH:mm") ?? "",
                                 duration: string.Format("{0:0.0}小时", completedOrder.EndTime.HasValue ? (completedOrder.EndTime.Value - completedOrder.StartTime).TotalHours : 0),
                                 roomFee: completedOrder.RoomFee,
                                 items: receiptItems,
-                                totalFee: completedOrder.TotalAmount,
+                                totalAmount: completedOrder.TotalAmount,
                                 deposit: deposit,
-                                refundAmount: 0,
-                                extraAmount: 0,
-                                netAmount: System.Math.Max(0, completedOrder.TotalAmount - App.OrderService.GetTotalDeposit(_currentOrder.Id)),
-                                paymentMethod: win.PaymentMethod ?? "",
-                                cashierName: completedOrder.OperatorName ?? ""
+                                depositExtra: depositTotal - deposit,
+                                depositExtraCount: depositTotal > deposit ? 1 : 0,
+                                paidAmount: System.Math.Max(0, completedOrder.TotalAmount - App.OrderService.GetTotalDeposit(_currentOrder.Id)),
+                                paymentType: win.PaymentMethod ?? "",
+                                operatorName: completedOrder.OperatorName ?? ""
                             );
                             printer.Print(receiptData);
                         }

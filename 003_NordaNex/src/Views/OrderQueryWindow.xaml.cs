@@ -4,10 +4,11 @@ using System.Linq;
 using System.Windows;
 using Lornetia.Shared.Models;
 using NordaNex.Services;
-using Controls = System.Windows.Controls;
 
 namespace NordaNex.Views
 {
+    using Controls = System.Windows.Controls;
+
     public partial class OrderQueryWindow : Window
     {
         private bool _isRetailMode = false;

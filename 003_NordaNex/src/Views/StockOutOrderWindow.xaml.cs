@@ -185,7 +185,7 @@ namespace NordaNex.Views
             // never drops a fraction.
             var dialog = new StockQuantityDialog(
                 productName: product.Name,
-                defaultPrice: product.Price,
+                defaultPrice: (double)product.Price,
                 priceLabel: "售价",
                 showGiftOption: false,
                 integerOnly: true,
