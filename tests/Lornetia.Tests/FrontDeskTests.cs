@@ -1,0 +1,85 @@
+using System;
+using System.Linq;
+using Dapper;
+using Lornetia.Shared.Models;
+using NordaNex;
+using NordaNex.Services;
+using Xunit;
+
+namespace Lornetia.Tests
+{
+    /// <summary>The front desk as MainDeskControl joins the services: open, goods, return, checkout, transfer.</summary>
+    public class FrontDeskTests : NordaNexTest
+    {
+        private readonly ProductCategory _drinks;
+
+        public FrontDeskTests()
+        {
+            App.CurrentUser = Users.Login("admin", "admin123");
+            _drinks = new ProductCategoryService(Db).Add("饮料", 1, true);
+        }
+
+        private Room AddRoom(string number, decimal pricePerHalfHour)
+        {
+            var category = new RoomCategoryService(Db).Add("小包", "S", 1);
+            return Rooms.Add(number + "号房", number, category.Id, pricePerHalfHour, 200m);
+        }
+
+        private int OpenRoom(Room room, decimal deposit)
+        {
+            int orderId = Orders.CreateOrder(room.Id, room.RoomNumber, deposit, App.CurrentUserName, "现金", "", "");
+            Rooms.UpdateStatus(room.Id, 1);
+            return orderId;
+        }
+
+        private void StartedMinutesAgo(int orderId, int minutes)
+        {
+            using var conn = Db.GetConnection();
+            conn.Execute("UPDATE Orders SET StartTime = @Start WHERE Id = @Id",
+                new { Id = orderId, Start = DateTime.Now.AddMinutes(-minutes).ToString("yyyy-MM-dd HH:mm:ss") });
+        }
+
+        [Fact]
+        public void RoomIsOpenedSoldToCheckedOutAndWaitsForCleaning()
+        {
+            var room = AddRoom("101", 30m);
+            var cola = Products.Add("可口可乐", "", "", _drinks.Id, 5m, 2m, true, 10, true, 1);
+            var orderId = OpenRoom(room, 200m);
+            StartedMinutesAgo(orderId, 40);
+
+            Orders.AddOrderItem(orderId, cola.Id, cola.Name, cola.Price, 3, 0);
+            var returned = Orders.AddOrderItem(orderId, cola.Id, cola.Name, cola.Price, 1, 0);
+            Orders.ReturnOrderItem(returned);
+            var roomFee = Orders.CalculateRoomFee(orderId);
+            var items = Orders.GetOrderItems(orderId);
+            decimal productFee = items.Where(i => i.IsReturned == 0 && i.IsGift == 0).Sum(i => i.Price * i.Quantity);
+            Assert.True(Orders.CheckoutOrder(orderId, roomFee + productFee, roomFee, productFee, "现金", 200m - roomFee - productFee, 0, "退现金"));
+            Rooms.UpdateStatus(room.Id, 2);
+
+            Assert.Equal(60m, roomFee);
+            Assert.Equal(15m, productFee);
+            Assert.Equal(7, Products.GetById(cola.Id).Stock);
+            var order = Orders.GetOrderById(orderId);
+            Assert.Equal(2, order.Status);
+            Assert.Equal(75m, order.TotalAmount);
+            Assert.Equal("已结账", order.StatusText);
+            Assert.Equal(2, Rooms.GetById(room.Id).Status);
+        }
+
+        [Fact]
+        public void TransferMovesTheOpenOrderToTheNewRoom()
+        {
+            var from = AddRoom("201", 30m);
+            var to = AddRoom("202", 30m);
+            var orderId = OpenRoom(from, 100m);
+
+            Orders.TransferOrder(orderId, from.Id, from.PricePerHalfHour, to.Id, to.RoomNumber);
+            Rooms.UpdateStatus(from.Id, 0);
+            Rooms.UpdateStatus(to.Id, 1);
+
+            Assert.Equal(orderId, Orders.GetActiveOrderByRoomId(to.Id, to.RoomNumber).Id);
+            Assert.Null(Orders.GetActiveOrderByRoomId(from.Id, from.RoomNumber));
+            Assert.Equal(100m, Orders.GetTotalDeposit(orderId));
+        }
+    }
+}
