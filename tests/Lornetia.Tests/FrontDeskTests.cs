@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Dapper;
 using Lornetia.Shared.Models;
 using NordaNex;
 using NordaNex.Services;
@@ -11,31 +10,9 @@ namespace Lornetia.Tests
     /// <summary>The front desk as MainDeskControl joins the services: open, goods, return, checkout, transfer.</summary>
     public class FrontDeskTests : NordaNexTest
     {
-        private readonly ProductCategory _drinks;
-
-        public FrontDeskTests()
-        {
-            App.CurrentUser = Users.Login("admin", "admin123");
-            _drinks = new ProductCategoryService(Db).Add("饮料", 1, true);
-        }
-
-        private Room AddRoom(string number, decimal pricePerHalfHour)
-        {
-            var category = new RoomCategoryService(Db).Add("小包", "S", 1);
-            return Rooms.Add(number + "号房", number, category.Id, pricePerHalfHour, 200m);
-        }
-
-        private int OpenRoom(Room room, decimal deposit)
-        {
-            int orderId = Orders.CreateOrder(room.Id, room.RoomNumber, deposit, App.CurrentUserName, "现金", "", "");
-            Rooms.UpdateStatus(room.Id, 1);
-            return orderId;
-        }
-
         private void StartedMinutesAgo(int orderId, int minutes)
         {
-            using var conn = Db.GetConnection();
-            conn.Execute("UPDATE Orders SET StartTime = @Start WHERE Id = @Id",
+            Sql("UPDATE Orders SET StartTime = @Start WHERE Id = @Id",
                 new { Id = orderId, Start = DateTime.Now.AddMinutes(-minutes).ToString("yyyy-MM-dd HH:mm:ss") });
         }
 
@@ -43,7 +20,7 @@ namespace Lornetia.Tests
         public void RoomIsOpenedSoldToCheckedOutAndWaitsForCleaning()
         {
             var room = AddRoom("101", 30m);
-            var cola = Products.Add("可口可乐", "", "", _drinks.Id, 5m, 2m, true, 10, true, 1);
+            var cola = Product("可口可乐", 10);
             var orderId = OpenRoom(room, 200m);
             StartedMinutesAgo(orderId, 40);
 

@@ -40,6 +40,12 @@ namespace NordaNex.Services
             return compat != "false";
         }
 
+        /// <summary>GBK (PrintText) is a code-page encoding, which .NET provides once registered.</summary>
+        static ReceiptPrinterService()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public ReceiptPrinterService(PrinterConfig config)
         {
             _config = config ?? new PrinterConfig();
