@@ -24,6 +24,12 @@ namespace Lornetia.Tests
             var orderId = OpenRoom(room, 200m);
             StartedMinutesAgo(orderId, 40);
 
+            var card = Rooms.GetById(room.Id);
+            card.ActiveOrder = Orders.GetActiveOrderByRoomId(room.Id, room.RoomNumber);
+            Assert.Equal("使用中", card.StatusText);
+            Assert.Equal("0小时40分钟", card.DisplayDuration);
+            Assert.Equal("", new Room { Status = 1 }.DisplayDuration);
+
             Orders.AddOrderItem(orderId, cola.Id, cola.Name, cola.Price, 3, 0);
             var returned = Orders.AddOrderItem(orderId, cola.Id, cola.Name, cola.Price, 1, 0);
             Orders.ReturnOrderItem(returned);

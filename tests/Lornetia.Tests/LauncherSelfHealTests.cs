@@ -1,0 +1,28 @@
+using System.IO;
+using System.Text;
+using NordaNex.Services;
+using Xunit;
+
+namespace Lornetia.Tests
+{
+    /// <summary>NordaNex replacing an old launcher with the one an update left in App/LauncherUpdate.</summary>
+    public class LauncherSelfHealTests
+    {
+        [Fact]
+        public void OldLauncherIsReplacedFromTheUpdateFolder()
+        {
+            var root = Directory.CreateTempSubdirectory("install").FullName;
+            var app = Path.Combine(root, "App");
+            Directory.CreateDirectory(Path.Combine(app, "LauncherUpdate"));
+            File.WriteAllBytes(Path.Combine(root, "BriraVex.exe"), Encoding.Unicode.GetBytes("server legacy-update.example"));
+            File.WriteAllBytes(Path.Combine(app, "LauncherUpdate", "BriraVex.exe"), Encoding.Unicode.GetBytes("server updates.example"));
+
+            Assert.True(LauncherSelfHeal.Heal(app, _ => { }));
+
+            Assert.Equal("server updates.example", Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(root, "BriraVex.exe"))));
+            Assert.Single(Directory.GetFiles(root, "BriraVex.exe.bak_*"));
+            Assert.True(LauncherSelfHeal.Heal(app, _ => { }));
+            Directory.Delete(root, true);
+        }
+    }
+}
