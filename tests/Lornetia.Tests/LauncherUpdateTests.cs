@@ -124,6 +124,7 @@ namespace Lornetia.Tests
             Assert.False(updates.VerifyHash(zip, remote.Sha256));
             Assert.NotEqual(remote.Sha256, updates.ComputeHash(zip));
             Assert.False(Directory.Exists(Path.Combine(_root, "App")));
+            File.Delete(zip);
         }
 
         [Fact]

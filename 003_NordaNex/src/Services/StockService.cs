@@ -37,25 +37,12 @@ namespace NordaNex.Services
         public List<StockOutOrderItem> GetStockOutOrderItems(int stockOutOrderId) { return GetItems<StockOutOrderItem>(Out, stockOutOrderId); }
 
         /// <summary>Saves a new order and fills its Id, OrderNo and CreatedAt back in.</summary>
-        public void CreateStockInOrder(StockInOrder order, List<StockInOrderItem> items)
-        {
-            string orderNo;
-            order.Id = Create(In, order.Status, order.Remark, order.OperatorName, items, out orderNo);
-            order.OrderNo = orderNo;
-            order.CreatedAt = DateTime.Now;
-        }
-
-        public void CreateStockOutOrder(StockOutOrder order, List<StockOutOrderItem> items)
-        {
-            string orderNo;
-            order.Id = Create(Out, order.Status, order.Remark, order.OperatorName, items, out orderNo);
-            order.OrderNo = orderNo;
-            order.CreatedAt = DateTime.Now;
-        }
+        public void CreateStockInOrder(StockInOrder order, List<StockInOrderItem> items) { Create(In, order, items); }
+        public void CreateStockOutOrder(StockOutOrder order, List<StockOutOrderItem> items) { Create(Out, order, items); }
 
         /// <summary>Replaces a draft's remark and items; Status 1 audits it.</summary>
-        public void UpdateStockInOrder(StockInOrder order, List<StockInOrderItem> items) { Update(In, order.Id, order.Status, order.Remark, items); }
-        public void UpdateStockOutOrder(StockOutOrder order, List<StockOutOrderItem> items) { Update(Out, order.Id, order.Status, order.Remark, items); }
+        public void UpdateStockInOrder(StockInOrder order, List<StockInOrderItem> items) { Update(In, order, items); }
+        public void UpdateStockOutOrder(StockOutOrder order, List<StockOutOrderItem> items) { Update(Out, order, items); }
 
         public void AuditStockInOrder(int orderId) { Audit(In, orderId); }
         public void AuditStockOutOrder(int orderId) { Audit(Out, orderId); }
@@ -97,37 +84,40 @@ namespace NordaNex.Services
             }
         }
 
-        private int Create(Kind kind, int status, string remark, string operatorName, IEnumerable<object> items, out string orderNo)
+        private void Create(Kind kind, StockOrder order, IEnumerable<StockOrderItem> items)
         {
             var now = DateTime.Now;
             var nowStr = now.ToString("yyyy-MM-dd HH:mm:ss");
-            orderNo = kind.Prefix + now.ToString("yyyyMMddHHmmssfff");
+            var orderNo = kind.Prefix + now.ToString("yyyyMMddHHmmssfff");
             using (var conn = _db.GetConnection())
             using (var tx = conn.BeginTransaction())
             {
                 conn.Execute($@"
                     INSERT INTO {kind.Orders} (OrderNo, CreateTime, Remark, Status, OperatorName, CreatedAt, UpdatedAt)
                     VALUES (@OrderNo, @Now, @Remark, 0, @OperatorName, @Now, @Now)",
-                    new { OrderNo = orderNo, Now = nowStr, Remark = remark ?? "", OperatorName = operatorName }, tx);
+                    new { OrderNo = orderNo, Now = nowStr, Remark = order.Remark ?? "", order.OperatorName }, tx);
                 int id = conn.ExecuteScalar<int>("SELECT last_insert_rowid()", transaction: tx);
                 InsertItems(conn, tx, kind, id, items);
-                if (status == 1) Apply(conn, tx, kind, id);
+                if (order.Status == 1) Apply(conn, tx, kind, id);
                 tx.Commit();
-                return id;
+                order.Id = id;
+                order.OrderNo = orderNo;
+                order.CreatedAt = now;
             }
         }
 
-        private void Update(Kind kind, int orderId, int status, string remark, IEnumerable<object> items)
+        private void Update(Kind kind, StockOrder order, IEnumerable<StockOrderItem> items)
         {
+            int orderId = order.Id;
             using (var conn = _db.GetConnection())
             using (var tx = conn.BeginTransaction())
             {
                 RefuseAudited(conn, tx, kind, orderId);
                 conn.Execute($"UPDATE {kind.Orders} SET Remark = @Remark, UpdatedAt = @Now WHERE Id = @Id",
-                    new { Id = orderId, Remark = remark ?? "", Now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }, tx);
+                    new { Id = orderId, Remark = order.Remark ?? "", Now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }, tx);
                 conn.Execute($"DELETE FROM {kind.Items} WHERE {kind.OrderIdColumn} = @Id", new { Id = orderId }, tx);
                 InsertItems(conn, tx, kind, orderId, items);
-                if (status == 1) Apply(conn, tx, kind, orderId);
+                if (order.Status == 1) Apply(conn, tx, kind, orderId);
                 tx.Commit();
             }
         }
@@ -154,10 +144,10 @@ namespace NordaNex.Services
             }
         }
 
-        private static void InsertItems(IDbConnection conn, IDbTransaction tx, Kind kind, int orderId, IEnumerable<object> items)
+        private static void InsertItems(IDbConnection conn, IDbTransaction tx, Kind kind, int orderId, IEnumerable<StockOrderItem> items)
         {
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            foreach (var item in items ?? Enumerable.Empty<object>())
+            foreach (var item in items ?? Enumerable.Empty<StockOrderItem>())
             {
                 var p = new DynamicParameters(item);
                 p.Add("OrderId", orderId);
