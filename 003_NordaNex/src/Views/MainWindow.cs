@@ -49,9 +49,15 @@ namespace NordaNex.Views
             Closing += (s, e) =>
             {
                 App.CurrentUser = null;
-                var login = new LoginWindow();
-                Application.Current.MainWindow = login;
-                login.Show();
+                // When the application itself shuts down (a restart after a restore), WPF may refuse
+                // new windows; the program is ending then anyway.
+                try
+                {
+                    var login = new LoginWindow();
+                    Application.Current.MainWindow = login;
+                    login.Show();
+                }
+                catch (InvalidOperationException) { }
             };
         }
 
