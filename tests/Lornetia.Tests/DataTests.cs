@@ -65,6 +65,18 @@ namespace Lornetia.Tests
         }
 
         [Fact]
+        public void SampleDataAfterAResetLandsInItsOwnCategories()
+        {
+            AddRoom("801");
+            Product("可口可乐", 3);
+            Db.ResetAllData();
+            Db.SeedTestData();
+
+            Assert.Equal("水果", Scalar<string>("SELECT c.Name FROM Products p JOIN ProductCategories c ON c.Id = p.CategoryId WHERE p.Name = '苹果'"));
+            Assert.Equal("大包", Scalar<string>("SELECT c.Name FROM Rooms r JOIN RoomCategories c ON c.Id = r.CategoryId WHERE r.RoomNumber = '1'"));
+        }
+
+        [Fact]
         public void RevenueIsReportedByOpenAndByCheckoutTime()
         {
             var room = AddRoom("701", 20m);

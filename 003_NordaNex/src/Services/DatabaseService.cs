@@ -1019,6 +1019,9 @@ namespace NordaNex.Services
                         // next start.
                         conn.Execute("DELETE FROM RolePermissions", transaction: tx);
                         conn.Execute("DELETE FROM Roles", transaction: tx);
+                        // The emptied tables number their rows from 1 again, as on a new database, so the
+                        // category Ids that SeedTestData writes hold after a reset too.
+                        conn.Execute("DELETE FROM sqlite_sequence WHERE name IN @Tables", new { Tables = new[] { "OrderItems", "OrderDeposits", "Orders", "RetailOrderItems", "RetailOrders", "StockOutOrderItems", "StockOutOrders", "StockInOrderItems", "StockInOrders", "ShiftHandovers", "Products", "ProductCategories", "Rooms", "RoomCategories", "RolePermissions", "Roles" } }, transaction: tx);
                         // Only 'admin' survives. Its RoleId still points at a deleted role until
                         // Initialize reassigns it.
                         conn.Execute("DELETE FROM Users WHERE Username != 'admin'", transaction: tx);
