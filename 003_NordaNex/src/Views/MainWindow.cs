@@ -49,15 +49,12 @@ namespace NordaNex.Views
             Closing += (s, e) =>
             {
                 App.CurrentUser = null;
-                // When the application itself shuts down (a restart after a restore), WPF may refuse
-                // new windows; the program is ending then anyway.
-                try
-                {
-                    var login = new LoginWindow();
-                    Application.Current.MainWindow = login;
-                    login.Show();
-                }
-                catch (InvalidOperationException) { }
+                // While the application shuts down (a restart after a restore), Show() shows nothing
+                // and the shutdown closes this login window too; only a shown one becomes the main
+                // window, whose closing ends the process.
+                var login = new LoginWindow();
+                login.Show();
+                if (login.IsVisible) Application.Current.MainWindow = login;
             };
         }
 
