@@ -158,7 +158,7 @@ namespace BriraVex.Views
         {
             try
             {
-                string ch = "正式版";
+                string ch = AppVersion.IsTestChannel ? "测试版" : "正式版";
                 Title = _brand.BrandName + "管理系统" + (ch != "正式版" ? " [" + ch + "]" : "");
                 BrandTitleText.Text = _brand.BrandName + "管理系统" + (ch != "正式版" ? " [" + ch + "]" : "");
                 Log(string.Format("品牌: {0}, 通道: {1}, ChannelName==正式版: {2}", _brand.BrandName, ch, ch == "正式版"));
