@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text;
 using NordaNex.Services;
 using Xunit;
@@ -22,6 +23,11 @@ namespace Lornetia.Tests
             Assert.Equal("server updates.example", Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(root, "BriraVex.exe"))));
             Assert.Single(Directory.GetFiles(root, "BriraVex.exe.bak_*"));
             Assert.True(LauncherSelfHeal.Heal(app, _ => { }));
+
+            // The old name may start at an odd byte offset of the launcher file.
+            File.WriteAllBytes(Path.Combine(root, "BriraVex.exe"), new byte[] { 0x4D }.Concat(Encoding.Unicode.GetBytes("server legacy-update.example")).ToArray());
+            Assert.True(LauncherSelfHeal.Heal(app, _ => { }));
+            Assert.Equal("server updates.example", Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(root, "BriraVex.exe"))));
             Directory.Delete(root, true);
         }
     }

@@ -245,24 +245,24 @@ namespace NordaNex.Controls
             // 符号模式：将数字键显示为符号
             SymbolButton.FontWeight = _isSymbolMode ? FontWeights.ExtraBold : FontWeights.Normal;
             // The walk covers every Button under QwertyPanel, so only labels that are a single
-            // digit are rewritten; keys such as "123" or "#+=" never match.
+            // digit, or a symbol that stands for one, are rewritten; keys such as "123" never match.
             var buttons = FindVisualChildren<Button>(QwertyPanel);
             int digitIndex = 0;
             foreach (var btn in buttons)
             {
                 string content = btn.Content as string;
-                if (content != null && content.Length == 1 && char.IsDigit(content[0]))
+                if (content != null && content.Length == 1 && (char.IsDigit(content[0]) || btn.Tag is string))
                 {
                     // Symbol mode maps the nth digit key, counted in visual-tree order, to
-                    // SymbolKeys[n]; leaving it writes the count itself as the label, so the first
-                    // digit key found shows "0", the second "1", and so on.
+                    // SymbolKeys[n] and keeps the digit in Tag; leaving it puts that digit back.
                     if (_isSymbolMode && digitIndex < SymbolKeys.Length)
                     {
+                        btn.Tag = btn.Tag ?? content;
                         btn.Content = SymbolKeys[digitIndex];
                     }
                     else
                     {
-                        btn.Content = digitIndex.ToString();
+                        btn.Content = btn.Tag as string ?? content;
                     }
                     digitIndex++;
                 }

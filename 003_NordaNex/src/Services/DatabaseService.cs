@@ -346,10 +346,11 @@ namespace NordaNex.Services
                                 FROM OrderDeposits od WHERE od.OrderId = Orders.Id
                             )
                         ");
-                        // A zero or negative result means the records covered the whole Deposit.
-                        // In that case InitialDeposit falls back to the full Deposit, and the next
-                        // step adds the records on top of it.
-                        conn.Execute("UPDATE Orders SET InitialDeposit = Deposit WHERE InitialDeposit <= 0");
+                        // Zero means the records make up the whole Deposit, with no initial deposit.
+                        // A negative result means Deposit never held the records; InitialDeposit
+                        // then falls back to the full Deposit, and the next step adds the records
+                        // on top of it.
+                        conn.Execute("UPDATE Orders SET InitialDeposit = Deposit WHERE InitialDeposit < 0");
                         // Deposit is always rebuilt as InitialDeposit plus the sum of its records,
                         // the same rule the first repair used.
                         conn.Execute(@"
@@ -423,10 +424,10 @@ namespace NordaNex.Services
                                 INSERT INTO Rooms (Name, RoomNumber, CategoryId, PricePerHalfHour, Deposit, Status, IsEnabled, CreatedAt, UpdatedAt)
                                 SELECT 
                                     COALESCE(Name, '包间' || Id) AS Name,
-                                    COALESCE(Number, 'B' || Id) AS RoomNumber,
+                                    COALESCE(TableNumber, 'B' || Id) AS RoomNumber,
                                     1 AS CategoryId,
                                     COALESCE(HourlyRate, 50) AS PricePerHalfHour,
-                                    COALESCE(Deposit, 500) AS Deposit,
+                                    500 AS Deposit,
                                     CASE WHEN Status = 0 THEN 0 WHEN Status = 1 THEN 1 ELSE 0 END AS Status,
                                     COALESCE(IsEnabled, 1) AS IsEnabled,
                                     COALESCE(CreatedAt, datetime('now','localtime')) AS CreatedAt,
@@ -537,20 +538,20 @@ namespace NordaNex.Services
                 {
                     /* 优先通过 RoomId 查找房间的逗留金 */
                     conn.Execute(@"
-                        UPDATE Orders SET Deposit = (
+                        UPDATE Orders SET Deposit = COALESCE((
                             SELECT COALESCE(r.Deposit, 0) 
                             FROM Rooms r 
                             WHERE r.Id = Orders.RoomId
-                        )
+                        ), 0)
                         WHERE Deposit = 0 AND Status = 0 AND RoomId IS NOT NULL");
 
                     /* 对于没有 RoomId 的历史订单，通过 RoomNumber 查找房间 */
                     conn.Execute(@"
-                        UPDATE Orders SET Deposit = (
+                        UPDATE Orders SET Deposit = COALESCE((
                             SELECT COALESCE(r.Deposit, 0) 
                             FROM Rooms r 
                             WHERE r.RoomNumber = Orders.TableNumber
-                        )
+                        ), 0)
                         WHERE Deposit = 0 AND Status = 0 AND (RoomId IS NULL OR RoomId = 0)");
                 }
                 catch { /* 忽略补录错误 */ }
@@ -732,7 +733,7 @@ namespace NordaNex.Services
                     // so it is the new role's Id.
                     adminRoleExist = conn.ExecuteScalar<int>("SELECT last_insert_rowid()");
                     /* 管理员默认拥有所有权限点 */
-                    string[] allPerms = { "desk_view", "desk_open", "desk_close", "desk_clean", "deposit_refund", "view_revenue", "desk_order", "product_view", "product_add", "product_edit", "product_delete", "room_manage", "stock_view", "stock_in", "stock_out", "stock_audit", "retail", "retail_refund", "shift_handover", "report_view", "basic_setting", "user_manage", "role_manage", "front_setting", "data_manage", "failed_orders", "user_manage", "role_manage", "system_setting" };
+                    string[] allPerms = { "desk_view", "desk_open", "desk_close", "desk_clean", "deposit_refund", "view_revenue", "desk_order", "product_view", "product_add", "product_edit", "product_delete", "room_manage", "stock_view", "stock_in", "stock_out", "stock_audit", "retail", "retail_refund", "shift_handover", "report_view", "basic_setting", "user_manage", "role_manage", "front_setting", "data_manage", "failed_orders", "system_setting" };
                     // Each code becomes its own row for the role, and the loop writes every entry
                     // in the array.
                     foreach (string code in allPerms)
@@ -973,9 +974,9 @@ namespace NordaNex.Services
                         conn.Execute("DELETE FROM StockInOrderItems", transaction: tx);
                         conn.Execute("DELETE FROM StockInOrders", transaction: tx);
                         conn.Execute("DELETE FROM ShiftHandovers", transaction: tx);
-                        // Rooms stay but are set free with a deposit of 0. Goods, categories and
-                        // users are untouched.
-                        conn.Execute("UPDATE Rooms SET Status = 0, Deposit = 0", transaction: tx);
+                        // Rooms stay, with their deposit settings, but are set free. Goods,
+                        // categories and users are untouched.
+                        conn.Execute("UPDATE Rooms SET Status = 0", transaction: tx);
                         tx.Commit();
                     }
                     catch
@@ -1019,6 +1020,7 @@ namespace NordaNex.Services
                         // next start.
                         conn.Execute("DELETE FROM RolePermissions", transaction: tx);
                         conn.Execute("DELETE FROM Roles", transaction: tx);
+                        conn.Execute("DELETE FROM FailedOrders", transaction: tx);
                         // The emptied tables number their rows from 1 again, as on a new database, so the
                         // category Ids that SeedTestData writes hold after a reset too.
                         conn.Execute("DELETE FROM sqlite_sequence WHERE name IN @Tables", new { Tables = new[] { "OrderItems", "OrderDeposits", "Orders", "RetailOrderItems", "RetailOrders", "StockOutOrderItems", "StockOutOrders", "StockInOrderItems", "StockInOrders", "ShiftHandovers", "Products", "ProductCategories", "Rooms", "RoomCategories", "RolePermissions", "Roles" } }, transaction: tx);

@@ -150,10 +150,12 @@ namespace NordaNex.Services
                     int size = (int)Math.Min(fs.Length, 1024 * 1024);
                     byte[] buffer = new byte[size];
                     int read = fs.Read(buffer, 0, size);
-                    // The bytes are decoded as UTF-16LE, so only a UTF-16 copy of the string
-                    // starting at an even byte offset can match.
+                    // The bytes are decoded as UTF-16LE twice, from an even and from an odd
+                    // offset, so a UTF-16 copy of the string matches wherever it starts.
                     string text = Encoding.Unicode.GetString(buffer, 0, read);
-                    return text.IndexOf(OldEndpoint, StringComparison.OrdinalIgnoreCase) >= 0;
+                    string oddText = read > 1 ? Encoding.Unicode.GetString(buffer, 1, read - 1) : "";
+                    return text.IndexOf(OldEndpoint, StringComparison.OrdinalIgnoreCase) >= 0
+                        || oddText.IndexOf(OldEndpoint, StringComparison.OrdinalIgnoreCase) >= 0;
                 }
             }
             catch

@@ -291,10 +291,12 @@ namespace NordaNex.Services
                 // 转台前在原包间的时间
                 var beforeTransferSeconds = (transferTime - order.StartTime).TotalSeconds;
                 if (beforeTransferSeconds < 0) beforeTransferSeconds = 0;
-                // 减去转台前的暂停时间（保守做法：总暂停时间全部归入转台前，因为无法精确区分）
-                var totalPausedSeconds = order.PausedSeconds;
-                // The whole PausedSeconds total is taken off the time before the transfer. Any
-                // pause that is still running is not added in this branch.
+                // 减去转台前的暂停时间（保守做法：总暂停时间先归入转台前，因为无法精确区分）
+                double totalPausedSeconds = order.PausedSeconds;
+                // A pause that is still running counts too. The paused total is taken off the
+                // time before the transfer first, and what exceeds it off the time after.
+                if (order.IsPaused && order.PauseStartTime.HasValue)
+                    totalPausedSeconds += (DateTime.Now - order.PauseStartTime.Value).TotalSeconds;
                 var beforeTransferBillable = Math.Max(0, beforeTransferSeconds - totalPausedSeconds);
                 // 按半小时计费：向上取整到半小时边界
                 var beforeTransfer = (decimal)(Math.Ceiling(beforeTransferBillable / 1800.0)) * originalPrice;
@@ -302,7 +304,7 @@ namespace NordaNex.Services
                 // 转台后在新包间的时间
                 var afterTransferSeconds = (DateTime.Now - transferTime).TotalSeconds;
                 if (afterTransferSeconds < 0) afterTransferSeconds = 0;
-                var afterTransferBillable = Math.Max(0, afterTransferSeconds);
+                var afterTransferBillable = Math.Max(0, afterTransferSeconds - Math.Max(0, totalPausedSeconds - beforeTransferSeconds));
                 var afterTransfer = (decimal)(Math.Ceiling(afterTransferBillable / 1800.0)) * currentPrice;
 
                 // Equal prices are billed on the combined time so rounding happens once. Example:
@@ -446,17 +448,17 @@ namespace NordaNex.Services
                     WHERE Id = @OrderItemId",
                 new { OrderItemId = orderItemId, Now = now });
             
-            // 更新订单商品费（排除赠送商品）
-            if (item != null)
+            // 更新订单商品费（排除赠送商品）；已退货的商品不再恢复库存
+            if (item != null && item.IsReturned == 0)
             {
                 RecalculateProductFee(conn, item.OrderId);
                 
                 // 恢复库存
                 if (item.ProductId > 0)
                 {
-                    // The stock restore only needs a product id and a non-null Stock. It applies
-                    // to gifted items too and does not check ManageStock.
-                    conn.Execute(@"UPDATE Products SET Stock = Stock + @Qty, UpdatedAt = @Now WHERE Id = @ProductId AND Stock IS NOT NULL",
+                    // The stock restore needs a product id, ManageStock = 1 (as the sale lowered
+                    // it) and a non-null Stock. It applies to gifted items too.
+                    conn.Execute(@"UPDATE Products SET Stock = Stock + @Qty, UpdatedAt = @Now WHERE Id = @ProductId AND ManageStock = 1 AND Stock IS NOT NULL",
                         new { Qty = item.Quantity, ProductId = item.ProductId, Now = now });
                 }
             }
@@ -497,8 +499,8 @@ namespace NordaNex.Services
         {
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             var oldItem = GetOrderItemById(oldItemId);
-            // A missing original item returns 0 and writes nothing.
-            if (oldItem == null) return 0;
+            // A missing or already returned original item returns 0 and writes nothing.
+            if (oldItem == null || oldItem.IsReturned == 1) return 0;
             
             using var conn = _db.GetConnection();
             
@@ -589,7 +591,7 @@ namespace NordaNex.Services
 
         /// <summary>
         /// 转台 - 将订单从原包间切换到新包间
-        /// - 记录原包间ID、原半小时价格和转台时间
+        /// - 记录原包间ID、原半小时价格和转台时间（再次转台时保留首次转台的记录，原包间的时间仍按原价）
         /// - 新包间从转台时刻开始计费
         /// </summary>
         public bool TransferOrder(int orderId, int fromRoomId, decimal fromPrice, int toRoomId, string toRoomNumber)
@@ -603,7 +605,9 @@ namespace NordaNex.Services
                     UPDATE Orders 
                     SET RoomId = @ToRoomId, RoomNumber = @ToRoomNumber, 
                         TableId = @ToRoomId, TableNumber = @ToRoomNumber, UpdatedAt = @Now,
-                        OriginalRoomId = @FromRoomId, OriginalPricePerHalfHour = @FromPrice, TransferTime = @Now
+                        OriginalRoomId = CASE WHEN COALESCE(OriginalRoomId, 0) > 0 THEN OriginalRoomId ELSE @FromRoomId END,
+                        OriginalPricePerHalfHour = CASE WHEN COALESCE(OriginalRoomId, 0) > 0 THEN OriginalPricePerHalfHour ELSE @FromPrice END,
+                        TransferTime = CASE WHEN COALESCE(OriginalRoomId, 0) > 0 THEN TransferTime ELSE @Now END
                     WHERE Id = @OrderId",
                 new { OrderId = orderId, ToRoomId = toRoomId, ToRoomNumber = toRoomNumber, FromRoomId = fromRoomId, FromPrice = fromPrice, Now = now });
                 

@@ -132,7 +132,10 @@ namespace NordaNex.Services
             catch (Exception ex)
             {
                 LogDebug(string.Format("[支付异常] {0}", ex));
-                return new PayResult { Success = false, Message = "扫码支付异常:" + ex.Message };
+                // A request that may have reached the gateway with no response back (timeout,
+                // dropped connection) may have been paid, so it is reported as paying and the
+                // caller queries.
+                return new PayResult { Success = false, Paying = MayHaveReachedGateway(ex), OrderNo = orderId, Message = "扫码支付异常:" + ex.Message };
             }
         }
 
@@ -300,7 +303,9 @@ namespace NordaNex.Services
             catch (Exception ex)
             {
                 LogDebug(string.Format("[退款异常] {0}", ex));
-                return new PayResult { Success = false, Message = "退款异常:" + ex.Message };
+                // A request that may have reached the gateway with no response back may have been
+                // refunded: the result is uncertain and a retry must reuse RefundNo.
+                return new PayResult { Success = false, Uncertain = MayHaveReachedGateway(ex), RefundNo = refundRequestId, Message = "退款异常:" + ex.Message };
             }
         }
 
@@ -402,7 +407,7 @@ namespace NordaNex.Services
         /// <summary>
         /// 解析查询响应
         /// code="OPR00000" 且 status="SUCCESS" 表示支付成功
-        /// status="PROCESSING" 表示支付处理中
+        /// status="PROCESSING"/"WAITPAY" 表示支付处理中
         /// 其他情况视为查询失败
         /// </summary>
         private static PayResult ParseQueryResponse(string resultJson)
@@ -424,8 +429,8 @@ namespace NordaNex.Services
 
                 LogDebug("[查询解析] code=" + code + ", status=" + status + ", message=" + message);
 
-                // In a query, only status PROCESSING is treated as pending. Every other status,
-                // including one that signals waiting for payment, ends up in the failure branch.
+                // In a query, status PROCESSING or WAITPAY (not paid yet) is treated as pending.
+                // Every other status ends up in the failure branch.
                 if (code == "OPR00000" && status == "SUCCESS")
                 {
                     return new PayResult
@@ -437,7 +442,7 @@ namespace NordaNex.Services
                         Message = message
                     };
                 }
-                else if (status == "PROCESSING")
+                else if (status == "PROCESSING" || status == "WAITPAY")
                 {
                     return new PayResult
                     {
@@ -638,6 +643,16 @@ namespace NordaNex.Services
                 LogDebug("[HTTP异常] " + wex.Message);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// A WebException that reaches a caller came with no response (SendRequestBypassSdk returns
+        /// any error body). Only a failed name lookup or connection shows the request never left.
+        /// </summary>
+        private static bool MayHaveReachedGateway(Exception ex)
+        {
+            return ex is WebException wex && wex.Status != WebExceptionStatus.NameResolutionFailure
+                && wex.Status != WebExceptionStatus.ConnectFailure;
         }
 
         /// <summary>

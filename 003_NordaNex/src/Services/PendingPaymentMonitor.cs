@@ -39,12 +39,14 @@ namespace NordaNex.Services
             }
         }
 
-        public static void Unregister(string orderId)
+        /// <summary>True when this call removed the order, false when it was not pending.</summary>
+        public static bool Unregister(string orderId)
         {
             lock (_lock)
             {
-                _pending.Remove(orderId);
+                bool removed = _pending.Remove(orderId);
                 if (_pending.Count == 0) StopTimer();
+                return removed;
             }
         }
 
@@ -100,9 +102,10 @@ namespace NordaNex.Services
                     var result = PaymentRouter.QueryPayment(info.OrderId);
                     if (result.Success)
                     {
-                        // The order is unregistered before the callback runs so that a later tick
-                        // cannot fire it again. This also stops the timer once nothing is pending.
-                        Unregister(info.OrderId);
+                        // The order is unregistered before the callback runs, and only the tick
+                        // that removed it runs the callback, so a later or overlapping tick cannot
+                        // fire it again. This also stops the timer once nothing is pending.
+                        if (!Unregister(info.OrderId)) continue;
                         // 必须在 UI 线程调用回调
                         Application.Current?.Dispatcher.Invoke(() =>
                         {

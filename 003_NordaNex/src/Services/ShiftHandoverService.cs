@@ -51,11 +51,12 @@ namespace NordaNex.Services
                 {
                     string m = j.Method;
                     // The SQL COALESCE catches null methods, but an empty string still reaches
-                    // here; both fold into the cash bucket so cash is never split across two keys.
+                    // here; all fold into the cash bucket, and the groups are added together, so
+                    // cash is never split across two keys.
                     if (string.IsNullOrEmpty(m)) m = "现金";
                     if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].DepositAmount = (decimal)j.Amount;
-                    dict[m].DepositCount = (int)j.Count;
+                    dict[m].DepositAmount += (decimal)j.Amount;
+                    dict[m].DepositCount += (int)j.Count;
                 }
 
                 // Checkout income per method is TotalAmount minus Discount minus Deposit, clamped
@@ -70,8 +71,8 @@ namespace NordaNex.Services
                     string m = j.Method;
                     if (string.IsNullOrEmpty(m)) m = "现金";
                     if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].CheckoutAmount = (decimal)j.Amount;
-                    dict[m].CheckoutCount = (int)j.Count;
+                    dict[m].CheckoutAmount += (decimal)j.Amount;
+                    dict[m].CheckoutCount += (int)j.Count;
                 }
 
                 foreach (var j in conn.Query<PaymentMethodRow>(@"SELECT PaymentType, '' as Method,
@@ -83,8 +84,8 @@ namespace NordaNex.Services
                     // merges into the same keys as the order-based methods.
                     string m = j.PaymentType == 1 ? "现金" : "扫码";
                     if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].RetailAmount = (decimal)j.Amount;
-                    dict[m].RetailCount = (int)j.Count;
+                    dict[m].RetailAmount += (decimal)j.Amount;
+                    dict[m].RetailCount += (int)j.Count;
                 }
 
                 foreach (var j in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(RefundMethod, '现金') as Method,
@@ -96,8 +97,8 @@ namespace NordaNex.Services
                     string m = j.Method;
                     if (string.IsNullOrEmpty(m)) m = "现金";
                     if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].DepositRefundAmount = (decimal)j.Amount;
-                    dict[m].DepositRefundCount = (int)j.Count;
+                    dict[m].DepositRefundAmount += (decimal)j.Amount;
+                    dict[m].DepositRefundCount += (int)j.Count;
                 }
             }
 

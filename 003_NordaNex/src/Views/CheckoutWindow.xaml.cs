@@ -27,6 +27,7 @@ namespace NordaNex.Views
         private bool _isProcessing; // 防止重复点击
         private bool _scanRefundFailed; // 扫码退款失败，允许改用现金
         private bool _refundUncertain; // 退款结果未确认（超时/渠道无响应），与确定性失败区别对待
+        private string _refundNo; // 上次发出的退款流水号，结果未确认时重试沿用
 
         public decimal RefundAmount { get; private set; }
         public string PaymentMethod { get; private set; } = "扫码";
@@ -125,7 +126,7 @@ namespace NordaNex.Views
             if (e.LeftButton == MouseButtonState.Pressed) DragMove();
         }
 
-        private void CloseBtn_Click(object sender, RoutedEventArgs e) { DialogResult = false; Close(); }
+        private void CloseBtn_Click(object sender, RoutedEventArgs e) { CancelBtn_Click(sender, e); }
 
         private bool _initialized;
 
@@ -136,7 +137,7 @@ namespace NordaNex.Views
             // 支持用户输入-且后面一定是数字（如-5）
             if (!decimal.TryParse(DiscountInput.Text, out decimal d) || d < 0)
             {
-                if (DiscountInput.Text != "" && DiscountInput.Text != "-") d = 0;
+                if (DiscountInput.Text != "-") d = 0;
                 else return;
             }
             // 折扣上限校验：不能超过总费用（防止手动输入绕过键盘限制）
@@ -240,8 +241,8 @@ namespace NordaNex.Views
             }
             else
             {
-                // 需补金额
-                RefundAmount = 0;
+                // 需补金额（之前已退的金额仍计入退款合计）
+                RefundAmount = _alreadyRefunded;
                 ExtraAmount = Math.Abs(_balance);
                 SettlementBorder.Background = _isDark
                     ? new SolidColorBrush(Color.FromRgb(0x3A, 0x1A, 0x1A))
@@ -301,11 +302,12 @@ namespace NordaNex.Views
             decimal payAmount = Math.Abs(_balance);
             if (payAmount <= 0) return;
             var scanWin = new ScanPayWindow(payAmount, BrandService.Config.PaymentDescription + "补交-" + _room.RoomNumber + "号") { Owner = this };
-            if (scanWin.ShowDialog() == true)
+            if (scanWin.ShowDialog() == true && scanWin.PaymentSuccess)
             {
                 _isScanPay = true;
                 PaymentMethod = "扫码";
                 RefundPaymentOrderNo = scanWin.OrderNo;
+                YeepayOrderNo = scanWin.YeepayOrderNo ?? "";
                 DialogResult = true;
             }
         }
@@ -460,9 +462,11 @@ namespace NordaNex.Views
             SettlementMethodText.Text = "正在原路退回，请稍候...";
             SettlementMethodText.Foreground = new SolidColorBrush(Color.FromRgb(0xF3, 0x9C, 0x12));
 
-            // The refund number is generated fresh on every attempt. It is prefixed with the order
-            // id when one exists, or with a bare prefix when the order id is 0.
-            var refundNo = PaymentRouter.GenerateOrderNo(_orderId > 0 ? $"REF{_orderId}T" : "REF");
+            // The refund number is generated fresh unless the last attempt is unconfirmed; that one
+            // is retried under its own number, so the channel can't refund it twice. It is prefixed
+            // with the order id when one exists, or with a bare prefix when the order id is 0.
+            var refundNo = _refundUncertain && _refundNo != null ? _refundNo : PaymentRouter.GenerateOrderNo(_orderId > 0 ? $"REF{_orderId}T" : "REF");
+            _refundNo = refundNo;
             var origOrderNo = _room.ActiveOrder?.PaymentOrderNo ?? "";
             var uniqueOrderNo = _room.ActiveOrder?.YeepayOrderNo ?? "";
 

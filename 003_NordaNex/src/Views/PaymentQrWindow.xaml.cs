@@ -140,12 +140,13 @@ namespace NordaNex.Views
             }
             catch
             {
-                QrHint.Text = "二维码生成失败，请重试";
+                // The error panel shows instead of a blank code; it cancels the polling source, so
+                // the caller's polling stops at once, and no countdown starts.
+                ShowError("二维码生成失败，请重试");
+                return;
             }
 
             QrPanel.Visibility = Visibility.Visible;
-            // This line runs after the catch as well, so a generation failure message is
-            // overwritten by the scan hint.
             QrHint.Text = "请使用微信/支付宝扫码付款";
             StatusPanel.Visibility = Visibility.Collapsed;
             TimeoutPanel.Visibility = Visibility.Collapsed;
@@ -282,6 +283,7 @@ namespace NordaNex.Views
             // _isPaidWaiting is cleared so Cancel works again after a failed wait-paid query.
             _pollCts?.Cancel();
             QrPanel.Visibility = Visibility.Collapsed;
+            StatusPanel.Visibility = Visibility.Collapsed;
             TimeoutPanel.Visibility = Visibility.Collapsed;
             ErrorPanel.Visibility = Visibility.Visible;
             ErrorText.Text = message;

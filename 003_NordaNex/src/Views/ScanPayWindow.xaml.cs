@@ -83,9 +83,10 @@ namespace NordaNex.Views
             // failure and timeout path resets it.
             _isProcessing = true;
             ScanCodeInput.IsEnabled = false;
-            // The QR order is abandoned before the scanned payment starts, so a QR poll cannot
-            // report success for a different order.
+            // The QR order and its countdown are abandoned before the scanned payment starts, so a
+            // QR poll, a pending precreate or the QR expiry cannot act on a different order.
             CancelQrPolling();
+            _countdownTimer?.Stop();
             HideQrPanels();
             ShowStatus("⏳", "正在发送支付请求...", Color.FromRgb(0x15, 0x65, 0xC0), "1/3 调用支付接口...");
             StepText.Text = "1/3 调用支付接口...";
@@ -213,33 +214,37 @@ namespace NordaNex.Views
             // A new source is created per precreate; the old one was cancelled just above so its
             // polling loop exits.
             _pollCts = new CancellationTokenSource();
+            var token = _pollCts.Token;
+            // Every precreate gets a new order number, made here on the UI thread, so refreshing
+            // or switching channel never reuses a previous QR order; the worker keeps its own copy.
+            var qrOrderId = _qrOrderId = PaymentRouter.GenerateOrderNo("DEP");
 
             Task.Run(() =>
             {
                 try
                 {
-                    // Every precreate gets a new order number, so refreshing or switching channel
-                    // never reuses a previous QR order.
-                    _qrOrderId = PaymentRouter.GenerateOrderNo("DEP");
                     PayResult precreateResult;
 
                     // Channel 2 uses Precreate, channel 0 AggregatePrecreate, and any other value,
                     // in practice 1, falls to WechatPrecreate.
                     if (_qrChannel == 2)
                     {
-                        precreateResult = PaymentRouter.Precreate(_amount, _qrOrderId, _goodsName);
+                        precreateResult = PaymentRouter.Precreate(_amount, qrOrderId, _goodsName);
                     }
                     else if (_qrChannel == 0)
                     {
-                        precreateResult = PaymentRouter.AggregatePrecreate(_amount, _qrOrderId, _goodsName);
+                        precreateResult = PaymentRouter.AggregatePrecreate(_amount, qrOrderId, _goodsName);
                     }
                     else
                     {
-                        precreateResult = PaymentRouter.WechatPrecreate(_amount, _qrOrderId, _goodsName);
+                        precreateResult = PaymentRouter.WechatPrecreate(_amount, qrOrderId, _goodsName);
                     }
 
                     Dispatcher.Invoke(() =>
                     {
+                        // A precreate superseded by a newer one or by a scanned payment shows
+                        // nothing and starts no polling.
+                        if (token.IsCancellationRequested) return;
                         QrLoadingText.Visibility = Visibility.Collapsed;
 
                         // A code URL alone is enough to show the QR code, even when Success is
@@ -247,15 +252,13 @@ namespace NordaNex.Views
                         if (precreateResult.Success || !string.IsNullOrEmpty(precreateResult.CodeUrl))
                         {
                             // The order number returned by the channel takes priority; the locally
-                            // generated _qrOrderId is kept only when none comes back. Polling and
+                            // generated order number is kept only when none comes back. Polling and
                             // OnClosed both use OrderNo.
-                            OrderNo = string.IsNullOrEmpty(precreateResult.OrderNo) ? _qrOrderId : precreateResult.OrderNo;
+                            OrderNo = string.IsNullOrEmpty(precreateResult.OrderNo) ? qrOrderId : precreateResult.OrderNo;
                             YeepayOrderNo = precreateResult.YeepayOrderNo ?? "";
                             ShowQrCode(precreateResult.CodeUrl, GetQrHint());
-                            // The token is read on the UI thread after the precreate returns; if
-                            // another StartPrecreate ran meanwhile, this is the newer source's
-                            // token.
-                            StartQrPolling(OrderNo, _pollCts.Token);
+                            // The token is this precreate's own, which is still live here.
+                            StartQrPolling(OrderNo, token);
                         }
                         else
                         {
@@ -267,6 +270,7 @@ namespace NordaNex.Views
                 {
                     Dispatcher.Invoke(() =>
                     {
+                        if (token.IsCancellationRequested) return;
                         QrLoadingText.Visibility = Visibility.Collapsed;
                         ShowQrError($"初始化失败: {ex.Message}");
                     });
@@ -301,12 +305,11 @@ namespace NordaNex.Views
             catch
             {
                 // 二维码渲染失败，显示提示
-                QrHint.Text = "二维码生成失败";
+                hint = "二维码生成失败";
             }
 
             QrPanel.Visibility = Visibility.Visible;
-            // Setting the hint here overwrites the "二维码生成失败" text written by the catch block, so a
-            // render failure shows an empty image with the normal hint.
+            // A render failure shows the failure text in place of the normal hint.
             QrHint.Text = hint;
 
             // 启动5分钟倒计时

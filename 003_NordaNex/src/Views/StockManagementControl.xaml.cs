@@ -168,8 +168,7 @@ namespace NordaNex.Views
             if (DgStockInOrders.SelectedItem is StockInOrder order)
             {
                 // Status 1 means audited. An audited order opens read-only, and anything else
-                // opens the edit path. Double-click checks no permission, so the edit path relies
-                // on OpenEditStockInOrder's own checks.
+                // opens the edit path, which needs the stock-in permission as the Edit button does.
                 if (order.Status == 1)
                 {
                     // 已审核 → 只查看
@@ -185,7 +184,7 @@ namespace NordaNex.Views
                     };
                     parentWindow.ShowDialog();
                 }
-                else
+                else if (CheckPerm("stock_in"))
                 {
                     OpenEditStockInOrder(order);
                 }
@@ -366,7 +365,7 @@ namespace NordaNex.Views
                     };
                     parentWindow.ShowDialog();
                 }
-                else
+                else if (CheckPerm("stock_out"))
                 {
                     OpenEditStockOutOrder(order);
                 }
@@ -376,7 +375,7 @@ namespace NordaNex.Views
         private void OpenEditStockOutOrder(StockOutOrder order)
         {
             // Audited stock-out orders are locked. This duplicate check covers the double-click
-            // path, which skips CheckPerm.
+            // path too, so every caller is guarded.
             if (order.Status == 1)
             {
                 MessageDialog.ShowInfo("已审核的出库单不可修改", "提示");
