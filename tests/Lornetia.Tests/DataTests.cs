@@ -52,6 +52,7 @@ namespace Lornetia.Tests
             Assert.Equal(0, Db.GetCount("Orders"));
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM OrderDeposits"));
             Assert.Equal(1, Db.GetCount("Rooms"));
+            Assert.Equal(200m, Rooms.GetById(room.Id).Deposit);
             Assert.Equal(1, Db.GetCount("Products"));
             Assert.Equal(2, Db.GetCount("Users"));
 
@@ -62,6 +63,26 @@ namespace Lornetia.Tests
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM OrderDeposits"));
             Assert.Equal("admin", Assert.Single(Users.GetAllUsers()).Username);
             Assert.NotNull(Users.Login("admin", "admin123"));
+        }
+
+        [Fact]
+        public void StartCopiesOldTablesIntoRoomsAndRepairsDepositsOnce()
+        {
+            new TableService(Db).CreateTable("A01", "1号台", 0, 20);
+            var orderId = OpenRoom(AddRoom("901"), 0m);
+            Sql("DELETE FROM Rooms");
+            // The whole deposit came from a deposit record, with no initial deposit.
+            Sql("UPDATE Orders SET Deposit = 100, InitialDeposit = 0 WHERE Id = @Id", new { Id = orderId });
+            Sql("INSERT INTO OrderDeposits (OrderId, Amount, CreatedAt) VALUES (@Id, 100, '2026-01-01 10:00:00')", new { Id = orderId });
+            Sql("DELETE FROM __MigrationLog WHERE Name = 'FixDepositV202'");
+
+            Db.Initialize();
+
+            var room = Assert.Single(Rooms.GetAll());
+            Assert.Equal("A01", room.RoomNumber);
+            Assert.Equal(20m, room.PricePerHalfHour);
+            Assert.Equal(100m, Orders.GetOrderById(orderId).Deposit);
+            Assert.Equal(100m, Orders.GetTotalDeposit(orderId));
         }
 
         [Fact]

@@ -64,5 +64,43 @@ namespace Lornetia.Tests
             Assert.Null(Orders.GetActiveOrderByRoomId(from.Id, from.RoomNumber));
             Assert.Equal(100m, Orders.GetTotalDeposit(orderId));
         }
+
+        [Fact]
+        public void TransferredOrderIsBilledForItsRoomsLessItsPauses()
+        {
+            var first = AddRoom("211", 30m);
+            var second = AddRoom("212", 50m);
+            var third = AddRoom("213", 80m);
+            var orderId = OpenRoom(first, 100m);
+            Orders.TransferOrder(orderId, first.Id, first.PricePerHalfHour, second.Id, second.RoomNumber);
+            Orders.TransferOrder(orderId, second.Id, second.PricePerHalfHour, third.Id, third.RoomNumber);
+            var order = Orders.GetOrderById(orderId);
+            Assert.Equal(first.Id, order.OriginalRoomId);
+            Assert.Equal(30m, order.OriginalPricePerHalfHour);
+
+            // 90 minutes before the transfer and 10 after, paused for the last 70: a running pause is deducted.
+            string Ago(int minutes) => DateTime.Now.AddMinutes(-minutes).ToString("yyyy-MM-dd HH:mm:ss");
+            Sql("UPDATE Orders SET StartTime = @S, TransferTime = @T, IsPaused = 1, PauseStartTime = @P WHERE Id = @Id", new { Id = orderId, S = Ago(100), T = Ago(10), P = Ago(70) });
+            Assert.Equal(30m + 80m, Orders.CalculateRoomFee(orderId));
+
+            // 10 minutes before the transfer and 60 after, 50 of them paused: the pause beyond the first 10 is taken off the second part.
+            Sql("UPDATE Orders SET StartTime = @S, TransferTime = @T, IsPaused = 0, PausedSeconds = 3000 WHERE Id = @Id", new { Id = orderId, S = Ago(70), T = Ago(60) });
+            Assert.Equal(80m, Orders.CalculateRoomFee(orderId));
+        }
+
+        [Fact]
+        public void ReturnedItemRestoresStockOnce()
+        {
+            var cola = Product("可口可乐", 10);
+            var orderId = OpenRoom(AddRoom("221"), 100m);
+            var item = Orders.AddOrderItem(orderId, cola.Id, cola.Name, cola.Price, 2, 0);
+
+            Orders.ReturnOrderItem(item);
+            Orders.ReturnOrderItem(item);
+            Assert.Equal(0, Orders.ExchangeOrderItem(item, cola.Id, cola.Name, cola.Price, 1));
+
+            Assert.Equal(10, Products.GetById(cola.Id).Stock);
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM OrderItems WHERE OrderId = @Id", new { Id = orderId }));
+        }
     }
 }

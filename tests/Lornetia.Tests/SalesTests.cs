@@ -75,5 +75,28 @@ namespace Lornetia.Tests
             Assert.Equal(0, next.CheckoutCount);
             Assert.Equal(0m, next.CheckoutAmount);
         }
+
+        [Fact]
+        public void HandoverAddsUpGroupsThatShareOnePaymentKey()
+        {
+            var handovers = new NordaNex.Services.ShiftHandoverService(Db);
+            var first = OpenRoom(AddRoom("311"), 100m);
+            var second = OpenRoom(AddRoom("312"), 50m);
+            // Both are checked out with 30 beyond the deposit; the first has no methods recorded.
+            Sql(@"UPDATE Orders SET Status = 2, EndTime = StartTime, TotalAmount = Deposit + 30, PaymentMethod = CASE WHEN Id = @First THEN NULL ELSE '现金' END,
+                DepositPaymentMethod = CASE WHEN Id = @First THEN NULL ELSE DepositPaymentMethod END", new { First = first });
+            Orders.CreateRetailOrder(6m, "扫码", App.CurrentUserName);
+            Orders.CreateRetailOrder(4m, "微信", App.CurrentUserName);
+            Sql("UPDATE RetailOrders SET PaymentType = 3 WHERE TotalAmount = 4");
+            MinuteAgo();
+
+            var details = handovers.GetPaymentMethodDetails("2000-01-01 00:00:00", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            var cash = details.Find(d => d.Method == "现金")!;
+            var scan = details.Find(d => d.Method == "扫码")!;
+
+            Assert.Equal((150m, 2), (cash.DepositAmount, cash.DepositCount));
+            Assert.Equal((60m, 2), (cash.CheckoutAmount, cash.CheckoutCount));
+            Assert.Equal((10m, 2), (scan.RetailAmount, scan.RetailCount));
+        }
     }
 }

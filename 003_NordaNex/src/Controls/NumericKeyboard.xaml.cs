@@ -95,14 +95,13 @@ namespace NordaNex.Controls
         {
             if (!AllowDecimal) return;
 
-            // At most one decimal point is allowed per value.
-            if (!Value.Contains("."))
+            // At most one decimal point is allowed per value; a new entry starts afresh.
+            if (_isNewInput || !Value.Contains("."))
             {
                 if (_isNewInput)
                 {
-                    // On a new entry the dot is appended to the existing value rather than
-                    // replacing it.
-                    Value += ".";
+                    // On a new entry the dot replaces the old value, like the first digit does.
+                    Value = "0.";
                     _isNewInput = false;
                 }
                 else

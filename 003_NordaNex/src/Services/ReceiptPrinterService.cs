@@ -500,8 +500,8 @@ namespace NordaNex.Services
         }
 
         /// <summary>
-        /// Waits at most 3 seconds. On timeout the list is returned while the background loop may
-        /// still be adding to it, so the result can be partial.
+        /// Waits at most 3 seconds. On timeout a copy of what was found so far is returned while
+        /// the background loop may still be adding, so the result can be partial.
         /// </summary>
         public static List<string> GetInstalledPrinters()
         {
@@ -511,12 +511,12 @@ namespace NordaNex.Services
                 var task = System.Threading.Tasks.Task.Run(() =>
                 {
                     foreach (string printer in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
-                        printers.Add(printer);
+                        lock (printers) printers.Add(printer);
                 });
                 task.Wait(TimeSpan.FromSeconds(3));
             }
             catch { }
-            return printers;
+            lock (printers) return new List<string>(printers);
         }
 
         /// <summary>

@@ -165,6 +165,8 @@ namespace NordaNex.Views
                         Margin = new Thickness(0, 5, 0, 0)
                     });
                 }
+                // The error panel takes the control's place, so the failure is shown.
+                Content = panel;
             }
         }
 

@@ -80,8 +80,11 @@ namespace NordaNex.Views
             var dependencyObj = e.OriginalSource as System.Windows.DependencyObject;
             while (dependencyObj != null)
             {
-                if (dependencyObj is DataGridRow)
+                if (dependencyObj is DataGridRow row)
                 {
+                    // The grid has not moved its selection yet on the preview press, so the
+                    // pressed row is selected here first.
+                    ProductGrid.SelectedItem = row.Item;
                     ConfirmSelection();
                     break;
                 }

@@ -14,6 +14,12 @@ namespace NordaNex.Views
         private readonly ProductService _productService;
         private readonly OrderService _orderService;
         private List<CartItem> _cart = new List<CartItem>();
+        // A scan payment taken for this amount, and the order and lines saved for it, are kept
+        // until the whole order is saved, so a retry after a save error neither charges again nor
+        // saves the order twice.
+        private string _paidOrderNo, _paidYpOrderNo;
+        private decimal _savedAmount = -1;
+        private int _savedOrderId, _savedItems;
         private List<Product> _allProducts = new List<Product>();
 
         public bool CheckoutSuccess { get; private set; }
@@ -217,7 +223,12 @@ namespace NordaNex.Views
             var ypOrderNo = "";
 
             // 扫码支付流程
-            if (payMethod == "扫码")
+            if (payMethod == "扫码" && _paidOrderNo != null && _savedAmount == totalAmount)
+            {
+                paymentOrderNo = _paidOrderNo;
+                ypOrderNo = _paidYpOrderNo;
+            }
+            else if (payMethod == "扫码")
             {
                 if (!PaymentRouter.IsConfigured())
                 {
@@ -355,6 +366,10 @@ namespace NordaNex.Views
 
                 if (!paySuccess)
                     return;
+                _paidOrderNo = paymentOrderNo;
+                _paidYpOrderNo = ypOrderNo;
+                _savedAmount = totalAmount;
+                _savedOrderId = _savedItems = 0;
             }
 
             // 保存零售订单
@@ -363,13 +378,17 @@ namespace NordaNex.Views
                 var opName = App.CurrentUserName;
                 // The order is saved only after scan payment has succeeded, or straight away for
                 // cash. If saving throws, the error is shown and the window stays open with the
-                // cart unchanged.
-                var orderId = _orderService.CreateRetailOrder(totalAmount, payMethod,
+                // cart unchanged; the next try for the same amount goes on where this one stopped.
+                if (_savedAmount != totalAmount) { _paidOrderNo = null; _savedOrderId = _savedItems = 0; }
+                var orderId = _savedOrderId > 0 ? _savedOrderId : _orderService.CreateRetailOrder(totalAmount, payMethod,
                     opName, paymentOrderNo, ypOrderNo);
-                foreach (var item in _cart)
+                _savedOrderId = orderId;
+                _savedAmount = totalAmount;
+                foreach (var item in _cart.Skip(_savedItems))
                 {
                     _orderService.AddRetailOrderItem(orderId, item.ProductId, item.ProductName,
                         item.IsGift ? 0 : item.UnitPrice, item.Quantity, item.IsGift);
+                    _savedItems++;
                 }
                 MessageDialog.ShowInfo("零售结账成功！", "成功");
 

@@ -273,14 +273,16 @@ namespace NordaNex.Views
             if (_order == null)
             {
                 // 新建
-                _order = new StockInOrder
+                var order = new StockInOrder
                 {
                     OrderNo = "",
                     Status = status,
                     Remark = RemarkBox.Text.Trim(),
                     OperatorName = App.CurrentUserName
                 };
-                _db.StockService.CreateStockInOrder(_order, _details.ToList());
+                _db.StockService.CreateStockInOrder(order, _details.ToList());
+                // Kept only once it is created, so a failed first save stays a new order.
+                _order = order;
                 // OrderNo starts empty; the label shows whatever value it holds after
                 // CreateStockInOrder returns.
                 OrderNoText.Text = _order.OrderNo;

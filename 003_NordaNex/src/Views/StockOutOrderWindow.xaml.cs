@@ -284,7 +284,7 @@ namespace NordaNex.Views
             if (_order == null)
             {
                 // 新增
-                _order = new StockOutOrder
+                var order = new StockOutOrder
                 {
                     OrderNo = "",
                     Status = status,
@@ -294,7 +294,9 @@ namespace NordaNex.Views
                 // A snapshot copy, so the service gets a fixed list that later grid changes cannot
                 // alter.
                 var items = _details!.ToList();
-                _db.StockService.CreateStockOutOrder(_order, items);
+                _db.StockService.CreateStockOutOrder(order, items);
+                // Kept only once it is created, so a failed first save stays a new order.
+                _order = order;
                 // The order number is filled in by the service, because it is created here as an
                 // empty string.
                 OrderNoText.Text = _order.OrderNo;

@@ -99,6 +99,10 @@ namespace NordaNex.Views
                     b.Background = new SolidColorBrush(Color.FromRgb(232, 245, 233));
                     b.BorderBrush = new SolidColorBrush(Color.FromRgb(165, 214, 167));
                     b.BorderThickness = new Thickness(1);
+                    // A label turned white on selection gets back the colour kept in its Tag.
+                    if (b.Child is StackPanel cardPanel)
+                        foreach (var label in cardPanel.Children)
+                            if (label is TextBlock text && text.Tag is Brush original) text.Foreground = original;
                 }
             }
             if (sender is Border selected)
@@ -114,6 +118,7 @@ namespace NordaNex.Views
                     {
                         if (child is TextBlock tb)
                         {
+                            tb.Tag = tb.Tag ?? tb.Foreground;
                             tb.Foreground = Brushes.White;
                         }
                     }
