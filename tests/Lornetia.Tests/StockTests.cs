@@ -70,6 +70,10 @@ namespace Lornetia.Tests
             Assert.Equal(new[] { "包间" }, sources("out"));
             Assert.Empty(sources("exchange"));
             Assert.Equal(3, sources("all").Length);
+
+            var exchanged = Orders.AddOrderItem(orderId, cola.Id, cola.Name, cola.Price, 1, 0);
+            Orders.ExchangeOrderItem(exchanged, cola.Id, cola.Name, cola.Price, 1);
+            Assert.Equal(new[] { "换货", "换货退回" }, sources("exchange"));
         }
     }
 }
