@@ -379,11 +379,10 @@ namespace NordaNex.Views
                 // The order is saved only after scan payment has succeeded, or straight away for
                 // cash. If saving throws, the error is shown and the window stays open with the
                 // cart unchanged; the next try for the same amount goes on where this one stopped.
-                if (_savedAmount != totalAmount) { _paidOrderNo = null; _savedOrderId = _savedItems = 0; }
+                if (_savedAmount != totalAmount) { _paidOrderNo = null; _savedOrderId = _savedItems = 0; _savedAmount = totalAmount; }
                 var orderId = _savedOrderId > 0 ? _savedOrderId : _orderService.CreateRetailOrder(totalAmount, payMethod,
                     opName, paymentOrderNo, ypOrderNo);
                 _savedOrderId = orderId;
-                _savedAmount = totalAmount;
                 foreach (var item in _cart.Skip(_savedItems))
                 {
                     _orderService.AddRetailOrderItem(orderId, item.ProductId, item.ProductName,
