@@ -749,7 +749,7 @@ namespace NordaNex.Services
                 {
                     // The stored hash comes from SecurityHelper with a fixed salt. ResetAllData
                     // uses the same call, so both places must change together.
-                    string adminHash = SecurityHelper.HashPassword("admin123", "lornetia2025");
+                    string adminHash = SecurityHelper.HashPassword("admin123", UserService.PasswordSalt);
                     conn.Execute(@"INSERT INTO Users (Username, PasswordHash, DisplayName, Role, IsEnabled, CanGift, RoleId, LastLoginTime, CreatedAt, UpdatedAt) 
                         VALUES ('admin', @adminHash, '管理员', 2, 1, 1, @roleId, NULL, @now, @now)",
                         new { adminHash = adminHash, now = now, roleId = adminRoleExist > 0 ? (int?)adminRoleExist : null });
@@ -1028,7 +1028,7 @@ namespace NordaNex.Services
                         // Initialize reassigns it.
                         conn.Execute("DELETE FROM Users WHERE Username != 'admin'", transaction: tx);
                         /* 重置 admin 密码为 admin123 */
-                        string adminHash = SecurityHelper.HashPassword("admin123", "lornetia2025");
+                        string adminHash = SecurityHelper.HashPassword("admin123", UserService.PasswordSalt);
                         // The password hash is reset with the same call and salt as the first-run
                         // admin, and the account returns to Role 2.
                         conn.Execute(

@@ -43,62 +43,62 @@ namespace NordaNex.Services
             {
                 // Uses InitialDeposit when present so the figure is the deposit taken at opening;
                 // Deposit is the fallback. Rows with Deposit of 0 or less are skipped.
-                foreach (var j in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(DepositPaymentMethod, '现金') as Method,
+                foreach (var row in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(DepositPaymentMethod, '现金') as Method,
                         CAST(SUM(COALESCE(InitialDeposit, Deposit)) AS REAL) as Amount, COUNT(*) as Count
                         FROM Orders WHERE StartTime >= @LastTime AND StartTime < @Now AND Deposit > 0
                         GROUP BY DepositPaymentMethod",
                     new { LastTime = lastTimeStr, Now = nowStr }))
                 {
-                    string m = j.Method;
+                    string method = row.Method;
                     // The SQL COALESCE catches null methods, but an empty string still reaches
                     // here; all fold into the cash bucket, and the groups are added together, so
                     // cash is never split across two keys.
-                    if (string.IsNullOrEmpty(m)) m = "现金";
-                    if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].DepositAmount += (decimal)j.Amount;
-                    dict[m].DepositCount += (int)j.Count;
+                    if (string.IsNullOrEmpty(method)) method = "现金";
+                    if (!dict.ContainsKey(method)) dict[method] = new PaymentMethodDetail { Method = method };
+                    dict[method].DepositAmount += (decimal)row.Amount;
+                    dict[method].DepositCount += (int)row.Count;
                 }
 
                 // Checkout income per method is TotalAmount minus Discount minus Deposit, clamped
                 // at 0. For example 300 - 20 - 200 = 80, while 150 - 0 - 200 gives 0 rather than
                 // -50.
-                foreach (var j in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(PaymentMethod, '现金') as Method,
+                foreach (var row in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(PaymentMethod, '现金') as Method,
                         CAST(SUM(CASE WHEN TotalAmount - IFNULL(Discount, 0) - Deposit > 0 THEN TotalAmount - IFNULL(Discount, 0) - Deposit ELSE 0 END) AS REAL) as Amount,
                         COUNT(*) as Count FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now
                         GROUP BY PaymentMethod",
                     new { LastTime = lastTimeStr, Now = nowStr }))
                 {
-                    string m = j.Method;
-                    if (string.IsNullOrEmpty(m)) m = "现金";
-                    if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].CheckoutAmount += (decimal)j.Amount;
-                    dict[m].CheckoutCount += (int)j.Count;
+                    string method = row.Method;
+                    if (string.IsNullOrEmpty(method)) method = "现金";
+                    if (!dict.ContainsKey(method)) dict[method] = new PaymentMethodDetail { Method = method };
+                    dict[method].CheckoutAmount += (decimal)row.Amount;
+                    dict[method].CheckoutCount += (int)row.Count;
                 }
 
-                foreach (var j in conn.Query<PaymentMethodRow>(@"SELECT PaymentType, '' as Method,
+                foreach (var row in conn.Query<PaymentMethodRow>(@"SELECT PaymentType, '' as Method,
                         CAST(SUM(TotalAmount) AS REAL) as Amount, COUNT(*) as Count
                         FROM RetailOrders WHERE CreatedAt >= @LastTime AND CreatedAt < @Now GROUP BY PaymentType",
                     new { LastTime = lastTimeStr, Now = nowStr }))
                 {
                     // PaymentType 1 is cash and every other value is treated as scan, so retail
                     // merges into the same keys as the order-based methods.
-                    string m = j.PaymentType == 1 ? "现金" : "扫码";
-                    if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].RetailAmount += (decimal)j.Amount;
-                    dict[m].RetailCount += (int)j.Count;
+                    string method = row.PaymentType == 1 ? "现金" : "扫码";
+                    if (!dict.ContainsKey(method)) dict[method] = new PaymentMethodDetail { Method = method };
+                    dict[method].RetailAmount += (decimal)row.Amount;
+                    dict[method].RetailCount += (int)row.Count;
                 }
 
-                foreach (var j in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(RefundMethod, '现金') as Method,
+                foreach (var row in conn.Query<PaymentMethodRow>(@"SELECT COALESCE(RefundMethod, '现金') as Method,
                         CAST(COALESCE(SUM(RefundAmount), 0) AS REAL) as Amount, COUNT(*) as Count
                         FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now AND RefundAmount > 0
                         GROUP BY RefundMethod",
                     new { LastTime = lastTimeStr, Now = nowStr }))
                 {
-                    string m = j.Method;
-                    if (string.IsNullOrEmpty(m)) m = "现金";
-                    if (!dict.ContainsKey(m)) dict[m] = new PaymentMethodDetail { Method = m };
-                    dict[m].DepositRefundAmount += (decimal)j.Amount;
-                    dict[m].DepositRefundCount += (int)j.Count;
+                    string method = row.Method;
+                    if (string.IsNullOrEmpty(method)) method = "现金";
+                    if (!dict.ContainsKey(method)) dict[method] = new PaymentMethodDetail { Method = method };
+                    dict[method].DepositRefundAmount += (decimal)row.Amount;
+                    dict[method].DepositRefundCount += (int)row.Count;
                 }
             }
 
@@ -150,15 +150,15 @@ namespace NordaNex.Services
                     "SELECT COUNT(*) FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now",
                     new { LastTime = lastStr, Now = nowStr });
 
-                double checkoutAmt1 = conn.QueryFirstOrDefault<double>(
+                double roomCheckoutAmount = conn.QueryFirstOrDefault<double>(
                     "SELECT CAST(COALESCE(SUM(TotalAmount), 0) AS REAL) FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now",
                     new { LastTime = lastStr, Now = nowStr });
-                double checkoutAmt2 = conn.QueryFirstOrDefault<double>(
+                double retailAmount = conn.QueryFirstOrDefault<double>(
                     "SELECT CAST(COALESCE(SUM(TotalAmount), 0) AS REAL) FROM RetailOrders WHERE CreatedAt >= @LastTime AND CreatedAt < @Now",
                     new { LastTime = lastStr, Now = nowStr });
                 // Checkout amount mixes room orders closed in the window (Status 2) with retail
                 // orders created in it.
-                data.CheckoutAmount = (decimal)(checkoutAmt1 + checkoutAmt2);
+                data.CheckoutAmount = (decimal)(roomCheckoutAmount + retailAmount);
 
                 // This is a live count at the moment of calculation, not limited to the window.
                 data.InUseCount = conn.QueryFirstOrDefault<int>(
@@ -174,17 +174,14 @@ namespace NordaNex.Services
                 data.DepositExtraReceivedCount = conn.QueryFirstOrDefault<int>(
                     "SELECT COUNT(*) FROM OrderDeposits WHERE CreatedAt >= @LastTime AND CreatedAt < @Now",
                     new { LastTime = lastStr, Now = nowStr });
-                double retailAmount1 = conn.QueryFirstOrDefault<double>(
+                double productFeeAmount = conn.QueryFirstOrDefault<double>(
                     "SELECT CAST(COALESCE(SUM(ProductFee), 0) AS REAL) FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now",
-                    new { LastTime = lastStr, Now = nowStr });
-                double retailAmount2 = conn.QueryFirstOrDefault<double>(
-                    "SELECT CAST(COALESCE(SUM(TotalAmount), 0) AS REAL) FROM RetailOrders WHERE CreatedAt >= @LastTime AND CreatedAt < @Now",
                     new { LastTime = lastStr, Now = nowStr });
                 data.DepositReceived = (decimal)depositAmount;
                 // Money received is deposits taken at opening plus product fees on checked-out
                 // orders plus retail sales; room fees and extra deposits from OrderDeposits are
                 // not part of this sum.
-                data.PaymentAmount = (decimal)(depositAmount + retailAmount1 + retailAmount2);
+                data.PaymentAmount = (decimal)(depositAmount + productFeeAmount + retailAmount);
                 data.TotalReceived = data.PaymentAmount;
 
                 data.PaymentCount = conn.QueryFirstOrDefault<int>(
@@ -228,10 +225,7 @@ namespace NordaNex.Services
                     "SELECT COUNT(*) FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now AND IFNULL(Discount, 0) > 0",
                     new { LastTime = lastStr, Now = nowStr });
 
-                double pr2 = conn.QueryFirstOrDefault<double>(
-                    "SELECT CAST(COALESCE(SUM(TotalAmount), 0) AS REAL) FROM RetailOrders WHERE CreatedAt >= @LastTime AND CreatedAt < @Now",
-                    new { LastTime = lastStr, Now = nowStr });
-                data.ProductReceived = (decimal)(retailAmount1 + pr2);
+                data.ProductReceived = (decimal)(productFeeAmount + retailAmount);
                 data.RoomFeeReceived = (decimal)conn.QueryFirstOrDefault<double>(
                     "SELECT CAST(COALESCE(SUM(RoomFee), 0) AS REAL) FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now",
                     new { LastTime = lastStr, Now = nowStr });
@@ -345,13 +339,13 @@ namespace NordaNex.Services
             {
                 foreach (var item in list)
                 {
-                    var lh = item.LastHandoverTime;
-                    string s1 = lh.HasValue ? lh.Value.ToString("yyyy-MM-dd HH:mm:ss") : null;
+                    var lastTime = item.LastHandoverTime;
+                    string windowStart = lastTime.HasValue ? lastTime.Value.ToString("yyyy-MM-dd HH:mm:ss") : null;
                     // A first handover has no previous time, so its window opens at the same fixed
                     // early bound CalculateHandoverData uses, keeping both calculations over the
                     // same rows.
-                    if (s1 == null) s1 = "2000-01-01 00:00:00";
-                    string s2 = item.HandoverTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    if (windowStart == null) windowStart = "2000-01-01 00:00:00";
+                    string windowEnd = item.HandoverTime.ToString("yyyy-MM-dd HH:mm:ss");
 
                     // Cash and scan totals are recomputed from Orders and RetailOrders for each
                     // saved handover, using that handover's own window, so they reflect current
@@ -359,21 +353,21 @@ namespace NordaNex.Services
                     double cashDeposit = conn.QueryFirstOrDefault<double>(@"
                         SELECT CAST(COALESCE(SUM(InitialDeposit), 0) AS REAL) FROM Orders 
                         WHERE StartTime >= @S AND StartTime < @E AND COALESCE(DepositPaymentMethod, '现金') = '现金' AND Deposit > 0",
-                        new { S = s1, E = s2 });
+                        new { S = windowStart, E = windowEnd });
                     double cashRetail = conn.QueryFirstOrDefault<double>(@"
                         SELECT CAST(COALESCE(SUM(TotalAmount), 0) AS REAL) FROM RetailOrders 
                         WHERE CreatedAt >= @S AND CreatedAt < @E AND PaymentType = 1",
-                        new { S = s1, E = s2 });
+                        new { S = windowStart, E = windowEnd });
                     item.CashAmount = (decimal)(cashDeposit + cashRetail);
 
                     double scanDeposit = conn.QueryFirstOrDefault<double>(@"
                         SELECT CAST(COALESCE(SUM(InitialDeposit), 0) AS REAL) FROM Orders 
                         WHERE StartTime >= @S AND StartTime < @E AND COALESCE(DepositPaymentMethod, '现金') != '现金' AND Deposit > 0",
-                        new { S = s1, E = s2 });
+                        new { S = windowStart, E = windowEnd });
                     double scanRetail = conn.QueryFirstOrDefault<double>(@"
                         SELECT CAST(COALESCE(SUM(TotalAmount), 0) AS REAL) FROM RetailOrders 
                         WHERE CreatedAt >= @S AND CreatedAt < @E AND PaymentType != 1",
-                        new { S = s1, E = s2 });
+                        new { S = windowStart, E = windowEnd });
                     item.ScanAmount = (decimal)(scanDeposit + scanRetail);
 
                     // Only RefundMethod equal to '退现金' counts as cash here, and a null or empty
@@ -382,13 +376,13 @@ namespace NordaNex.Services
                     double cashRefund = conn.QueryFirstOrDefault<double>(@"
                         SELECT CAST(COALESCE(SUM(RefundAmount), 0) AS REAL) FROM Orders 
                         WHERE Status = 2 AND EndTime >= @S AND EndTime < @E AND RefundAmount > 0 AND RefundMethod = '退现金'",
-                        new { S = s1, E = s2 });
+                        new { S = windowStart, E = windowEnd });
                     item.CashDepositRefund = (decimal)cashRefund;
 
                     double scanRefund = conn.QueryFirstOrDefault<double>(@"
                         SELECT CAST(COALESCE(SUM(RefundAmount), 0) AS REAL) FROM Orders 
                         WHERE Status = 2 AND EndTime >= @S AND EndTime < @E AND RefundAmount > 0 AND RefundMethod != '退现金' AND RefundMethod != '' AND RefundMethod IS NOT NULL",
-                        new { S = s1, E = s2 });
+                        new { S = windowStart, E = windowEnd });
                     item.ScanDepositRefund = (decimal)scanRefund;
                 }
             }

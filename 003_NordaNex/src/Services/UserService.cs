@@ -13,7 +13,7 @@ namespace NordaNex.Services
     /// </summary>
     public class UserService
     {
-        private const string PasswordSalt = "lornetia2025";
+        public const string PasswordSalt = "lornetia2025";
         private readonly DatabaseService _db;
 
         public UserService(DatabaseService db)

@@ -409,7 +409,7 @@ namespace NordaNex.Views
                     // The entered password is always checked against the account named "admin",
                     // whoever is logged in.
                     var adminUser = App.UserService?.GetUserByUsername("admin");
-                    if (adminUser != null && Lornetia.Shared.Helpers.SecurityHelper.VerifyPassword(enteredPwd, adminUser.PasswordHash, "lornetia2025"))
+                    if (adminUser != null && Lornetia.Shared.Helpers.SecurityHelper.VerifyPassword(enteredPwd, adminUser.PasswordHash, UserService.PasswordSalt))
                     {
                         _revenueVisible = true;
                         UpdateRevenueDisplay();
