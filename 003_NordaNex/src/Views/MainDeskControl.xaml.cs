@@ -185,7 +185,7 @@ namespace NordaNex.Views
                 var bgColor = isDark ? Color.FromRgb(30, 30, 30) : Color.FromRgb(245, 245, 245);
                 var panelColor = isDark ? Color.FromRgb(44, 44, 44) : Color.FromRgb(255, 255, 255);
                 var foreColor = isDark ? Color.FromRgb(255, 255, 255) : Color.FromRgb(51, 51, 51);
-                var foreColor2 = isDark ? Color.FromRgb(176, 176, 176) : Color.FromRgb(102, 102, 102);
+                var secondaryForeColor = isDark ? Color.FromRgb(176, 176, 176) : Color.FromRgb(102, 102, 102);
                 var borderColor = isDark ? Color.FromRgb(64, 64, 64) : Color.FromRgb(221, 221, 221);
                 var primaryColor = isDark ? Color.FromRgb(52, 152, 219) : Color.FromRgb(26, 82, 118);
                 var filterBarBg = isDark ? Color.FromRgb(37, 37, 37) : Color.FromRgb(255, 255, 255);
@@ -208,17 +208,17 @@ namespace NordaNex.Views
                 // 详情面板文字
                 if (DetailTitle != null) DetailTitle.Foreground = new SolidColorBrush(foreColor);
                 if (DetailRoomNumber != null) DetailRoomNumber.Foreground = new SolidColorBrush(foreColor);
-                if (DetailStatus != null) DetailStatus.Foreground = new SolidColorBrush(foreColor2);
-                if (StatLabelDeposit != null) StatLabelDeposit.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelDuration != null) LabelDuration.Foreground = new SolidColorBrush(foreColor2);
+                if (DetailStatus != null) DetailStatus.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (StatLabelDeposit != null) StatLabelDeposit.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelDuration != null) LabelDuration.Foreground = new SolidColorBrush(secondaryForeColor);
 
                 // 费用详情
                 if (LabelFeeDetail != null) LabelFeeDetail.Foreground = new SolidColorBrush(foreColor);
-                if (LabelRoomFee != null) LabelRoomFee.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelProductFee != null) LabelProductFee.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelTotalFee != null) LabelTotalFee.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelDepositPaid != null) LabelDepositPaid.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelBalance != null) LabelBalance.Foreground = new SolidColorBrush(foreColor2);
+                if (LabelRoomFee != null) LabelRoomFee.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelProductFee != null) LabelProductFee.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelTotalFee != null) LabelTotalFee.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelDepositPaid != null) LabelDepositPaid.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelBalance != null) LabelBalance.Foreground = new SolidColorBrush(secondaryForeColor);
                 if (LabelProducts != null) LabelProducts.Foreground = new SolidColorBrush(foreColor);
 
                 // 详情面板数值
@@ -258,11 +258,11 @@ namespace NordaNex.Views
 
                 // 统计栏
                 if (StatsBar != null) StatsBar.Background = new SolidColorBrush(isDark ? Color.FromRgb(37, 37, 37) : Color.FromRgb(247, 248, 250));
-                if (LabelShiftTime != null) LabelShiftTime.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelCheckedOut != null) LabelCheckedOut.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelUnit != null) LabelUnit.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelEstIncome != null) LabelEstIncome.Foreground = new SolidColorBrush(foreColor2);
-                if (LabelDeposit != null) LabelDeposit.Foreground = new SolidColorBrush(foreColor2);
+                if (LabelShiftTime != null) LabelShiftTime.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelCheckedOut != null) LabelCheckedOut.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelUnit != null) LabelUnit.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelEstIncome != null) LabelEstIncome.Foreground = new SolidColorBrush(secondaryForeColor);
+                if (LabelDeposit != null) LabelDeposit.Foreground = new SolidColorBrush(secondaryForeColor);
                 if (StatSep1 != null) StatSep1.Fill = new SolidColorBrush(borderColor);
                 if (StatSep2 != null) StatSep2.Fill = new SolidColorBrush(borderColor);
                 if (StatSep3 != null) StatSep3.Fill = new SolidColorBrush(borderColor);

@@ -336,10 +336,10 @@ namespace NordaNex.Views
             // The sum comes from TotalAmount, the amount before discount, not ActualAmount. For
             // example, orders of 100.00 and 50.00 with a 10.00 discount on the first still show
             // 150.00.
-            decimal rs = list.Sum(o => o.TotalAmount);
+            decimal roomTotal = list.Sum(o => o.TotalAmount);
             if (RoomTotalText != null)
             {
-                RoomTotalText.Text = string.Format("消费合计: ¥{0:F2}", rs);
+                RoomTotalText.Text = string.Format("消费合计: ¥{0:F2}", roomTotal);
                 // The total is shown only when at least one row matched. An empty result shows
                 // only "共 0 条记录".
                 RoomTotalText.Visibility = list.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -360,10 +360,10 @@ namespace NordaNex.Views
             if (RetailDataGrid != null) RetailDataGrid.ItemsSource = list;
             if (ResultCount != null) ResultCount.Text = string.Format("共 {0} 条记录", list.Count);
             // This total also uses TotalAmount for each retail order, formatted to two decimals.
-            decimal rs2 = list.Sum(o => o.TotalAmount);
+            decimal retailTotal = list.Sum(o => o.TotalAmount);
             if (RetailTotalText != null)
             {
-                RetailTotalText.Text = string.Format("消费合计: ¥{0:F2}", rs2);
+                RetailTotalText.Text = string.Format("消费合计: ¥{0:F2}", retailTotal);
                 RetailTotalText.Visibility = list.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             }
             if (RoomTotalText != null) RoomTotalText.Visibility = Visibility.Collapsed;
