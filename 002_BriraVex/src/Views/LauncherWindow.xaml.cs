@@ -158,10 +158,10 @@ namespace BriraVex.Views
         {
             try
             {
-                string ch = AppVersion.IsTestChannel ? "测试版" : "正式版";
-                Title = _brand.BrandName + "管理系统" + (ch != "正式版" ? " [" + ch + "]" : "");
-                BrandTitleText.Text = _brand.BrandName + "管理系统" + (ch != "正式版" ? " [" + ch + "]" : "");
-                Log(string.Format("品牌: {0}, 通道: {1}, ChannelName==正式版: {2}", _brand.BrandName, ch, ch == "正式版"));
+                string channelName = AppVersion.IsTestChannel ? "测试版" : "正式版";
+                Title = _brand.BrandName + "管理系统" + (channelName != "正式版" ? " [" + channelName + "]" : "");
+                BrandTitleText.Text = _brand.BrandName + "管理系统" + (channelName != "正式版" ? " [" + channelName + "]" : "");
+                Log(string.Format("品牌: {0}, 通道: {1}, ChannelName==正式版: {2}", _brand.BrandName, channelName, channelName == "正式版"));
             }
             catch (Exception ex)
             {
