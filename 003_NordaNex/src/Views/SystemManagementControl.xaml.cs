@@ -869,9 +869,9 @@ namespace NordaNex.Views
 
             try
             {
-                int pc = App.Database.GetCount("Products");
-                int rc = App.Database.GetCount("Rooms");
-                if (pc > 0 || rc > 0)
+                int productCount = App.Database.GetCount("Products");
+                int roomCount = App.Database.GetCount("Rooms");
+                if (productCount > 0 || roomCount > 0)
                 {
                     if (!ConfirmDialog.Show(
                         "当前已有商品或包间数据，加载示例数据会追加到现有数据中（不会覆盖已有数据）。\n\n确定要加载吗？",
