@@ -184,10 +184,7 @@ namespace NordaNex.Services
                 data.PaymentAmount = (decimal)(depositAmount + productFeeAmount + retailAmount);
                 data.TotalReceived = data.PaymentAmount;
 
-                data.PaymentCount = conn.QueryFirstOrDefault<int>(
-                    "SELECT COUNT(*) FROM Orders WHERE Status = 2 AND EndTime >= @LastTime AND EndTime < @Now",
-                    new { LastTime = lastStr, Now = nowStr }) +
-                conn.QueryFirstOrDefault<int>(
+                data.PaymentCount = data.CheckoutCount + conn.QueryFirstOrDefault<int>(
                     "SELECT COUNT(*) FROM RetailOrders WHERE CreatedAt >= @LastTime AND CreatedAt < @Now",
                     new { LastTime = lastStr, Now = nowStr });
 
